@@ -99,6 +99,15 @@ HandleSlot(uintptr_t hHandle)
     return(-1);
 }
 
+//*****************************************************************************
+// Returns the slot of an open handle, or -1 where the handle is not open.
+//*****************************************************************************
+static int
+OpenSlot(uintptr_t hHandle)
+{
+    return(hHandle ? HandleSlot(hHandle) : -1);
+}
+
 int
 LMDFUInit(void)
 {
@@ -132,7 +141,7 @@ LMDFUZallaVioDeviceOpen(int iDeviceIndex, uint16_t usVID, uint16_t usPID,
 int
 LMDFUDeviceClose(uintptr_t hHandle, int bReset)
 {
-    int iSlot = hHandle ? HandleSlot(hHandle) : -1;
+    int iSlot = OpenSlot(hHandle);
 
     if(iSlot < 0)
     {
@@ -150,7 +159,7 @@ LMDFUDeviceClose(uintptr_t hHandle, int bReset)
 int
 LMDFUParamsGet(uintptr_t hHandle, tLMDFUParams *psParams)
 {
-    if(!hHandle || (HandleSlot(hHandle) < 0))
+    if(OpenSlot(hHandle) < 0)
     {
         return(DFU_ERR_HANDLE);
     }
@@ -165,7 +174,7 @@ LMDFUParamsGet(uintptr_t hHandle, tLMDFUParams *psParams)
 int
 LMDFUModeSwitch(uintptr_t hHandle)
 {
-    if(!hHandle || (HandleSlot(hHandle) < 0))
+    if(OpenSlot(hHandle) < 0)
     {
         return(DFU_ERR_HANDLE);
     }
@@ -189,7 +198,7 @@ LMDFUDownloadBin(uintptr_t hHandle, const uint8_t *pcBinaryImage,
 
     (void)hwndNotify;
 
-    if(!hHandle || (HandleSlot(hHandle) < 0))
+    if(OpenSlot(hHandle) < 0)
     {
         return(DFU_ERR_HANDLE);
     }
