@@ -312,7 +312,7 @@ namespace Pelrevan.DFUComm
         /// Gets various parameters about the DFU device.
         /// </summary>
         /// <param name="hHandle">Device handle.</param> 
-        /// <param name="pParams">Pointer to a ::LMDFUParams structure to fill.</param>
+        /// <param name="psParams">Pointer to a ::LMDFUParams structure to fill.</param>
         /// <returns>DFU_OK on success and a non-zero error code on error.</returns>
         public LMDFUErr LMDFUParamsGet_(IntPtr hHandle, LMDFUParams psParams)
         {	
